@@ -13,10 +13,10 @@ app.MapPost("/connect/token",async(HttpRequest q)=>{var f=await q.ReadFormAsync(
 app.MapPost("/connect/revoke",async(HttpRequest q)=>{var t=(await q.ReadFormAsync())["token"].ToString();access.Remove(t);refresh.Remove(t);return Results.Ok();});
 var api=app.MapGroup("/api/v1");
 JsonObject Find(string kind,string id)=>db[kind].FirstOrDefault(x=>(string)x["id"]==id)??throw new Fail(404,"not_found");
-object Page(IEnumerable<JsonObject> items,int? offset,int? limit)=>new{items=items.Skip(offset??0).Take(limit??25),total=items.Count(),offset=offset??0,limit=limit??25};
+object Page(List<JsonObject> items,int? offset,int? limit)=>new{items=items.Skip(offset??0).Take(limit??25),total=items.Count,offset=offset??0,limit=limit??25};
 IResult Add(string kind,string prefix,JsonObject x){x["id"]=$"{prefix}_{db[kind].Count+1}";x["revision"]=1;db[kind].Add(x);return Results.Json(x,statusCode:201);}
-api.MapGet("me",(HttpContext c)=>new{id="acct_1",name="Stand-in user",email="user@example.test",scope=c.Items["scope"]});
-api.MapGet("billing/profile",()=>new{status="unpaid",paymentMethod=(string)null,chargedRuns=db["runs"].Count,charged=db["runs"].Sum(r=>(decimal)Find("quotes",(string)r["quoteId"])["price"]),currency="USD"});
+api.MapGet("me",(HttpContext c)=>new{id="acct_1",name="Stand-in user",scope=c.Items["scope"]});
+api.MapGet("billing/profile",()=>new{status="unpaid",paymentMethod=(string)null,chargedRuns=db["runs"].Count,charged=db["runs"].Sum(r=>(decimal)Find("quotes",(string)r["quoteId"])["price"])});
 api.MapGet("countries",()=>catalog.Select(c=>new{code=c.Key,name=c.Value.name}));
 api.MapGet("segment-catalog",(string country)=>catalog.TryGetValue(country,out var c)?new{country,minAge=18,maxAge=90,areas,filters=new{region=c.regions}}:throw new Fail(404,"not_found"));
 api.MapPost("segments",(JsonObject b)=>{var country=F<string>(b,"country");F<string>(b,"name");int min=F<int>(b,"minAge"),max=F<int>(b,"maxAge");
@@ -34,20 +34,20 @@ api.MapGet("surveys",(int? offset,int? limit)=>Page(db["surveys"],offset,limit))
 api.MapGet("surveys/{id}",(string id)=>Find("surveys",id));
 api.MapPost("runs/quotes",(JsonObject b)=>{var s=Find("surveys",F<string>(b,"surveyId"));if(F<int>(b,"revision")!=(int)s["revision"])throw new Fail(409,"revision is not the survey's revision");
  int n=b["participants"] is null?(int)Find("segments",(string)s["segmentId"])["count"]:F<int>(b,"participants");if(n<1)throw new Fail(400,"participants must be 1 or more");var qs=s["questions"].AsArray().Count;
- var quote=new JsonObject{["id"]=$"quo_{db["quotes"].Count+1}",["surveyId"]=(string)s["id"],["revision"]=(int)s["revision"],["participants"]=n,["questions"]=qs,["price"]=n*qs*0.05m,["currency"]="USD"};db["quotes"].Add(quote);return Results.Json(quote,statusCode:201);});
+ var quote=new JsonObject{["id"]=$"quo_{db["quotes"].Count+1}",["surveyId"]=(string)s["id"],["revision"]=(int)s["revision"],["participants"]=n,["questions"]=qs,["price"]=n*qs*0.05m};db["quotes"].Add(quote);return Results.Json(quote,statusCode:201);});
 // Progress follows the clock: one participant answers every half second, and the analysis ends half a second after the last.
 JsonObject Run(JsonObject r){var ms=(DateTimeOffset.UtcNow-DateTimeOffset.Parse((string)r["created"])).TotalMilliseconds;int total=(int)r["total"];r["completed"]=Math.Min(total,(int)(ms/500));r["analysis"]=ms>=total*500+500?"completed":"running";return r;}
 api.MapPost("runs",(JsonObject b)=>{if(b["confirm"]?.GetValueKind()!=System.Text.Json.JsonValueKind.True)throw new Fail(400,"confirm must be true");var quote=Find("quotes",F<string>(b,"quoteId"));var key=F<string>(b,"idempotencyKey");
  if(keys.TryGetValue(key,out var id)){var old=Run(Find("runs",id));return (string)old["quoteId"]==(string)quote["id"]?Results.Json(old):throw new Fail(409,"idempotencyKey was used with another quote");}
  var r=new JsonObject{["id"]=$"run_{db["runs"].Count+1}",["quoteId"]=(string)quote["id"],["surveyId"]=(string)quote["surveyId"],["total"]=(int)quote["participants"],["completed"]=0,["failed"]=0,["analysis"]="running",["created"]=DateTimeOffset.UtcNow.ToString("O")};
  db["runs"].Add(r);keys[key]=(string)r["id"];return Results.Json(Run(r),statusCode:201);});
-api.MapGet("runs",(int? offset,int? limit)=>Page(db["runs"].Select(Run),offset,limit));
+api.MapGet("runs",(int? offset,int? limit)=>Page(db["runs"].Select(Run).ToList(),offset,limit));
 api.MapGet("runs/{id}",(string id)=>Run(Find("runs",id)));
 // The stand-in's answers: a single question's option is picked from the participant's number and age; an open answer is made from the profile.
 (JsonObject survey,List<JsonObject> responses,JsonObject run) Responses(string id){var r=Run(Find("runs",id));var s=Find("surveys",(string)r["surveyId"]);var seg=Find("segments",(string)s["segmentId"]);var qs=s["questions"].AsArray();
  return(s,Enumerable.Range(1,(int)r["completed"]).Select(n=>{var p=Person(seg,n);int age=(int)p["age"];p["answers"]=new JsonArray(qs.Select(q=>(JsonNode)((string)q["kind"]=="single"?q["options"][(n+age/2)%q["options"].AsArray().Count].DeepClone():$"Participant {n}, {age} years old, area {p["area"]}: it depends on the price.")).ToArray());return p;}).ToList(),r);}
 api.MapGet("runs/{id}/responses",(string id,int? offset,int? limit)=>Page(Responses(id).responses,offset,limit));
-api.MapGet("runs/{id}/results",(string id)=>{var(s,rs,r)=Responses(id);return new{runId=id,completed=r["completed"].DeepClone(),total=r["total"].DeepClone(),analysis=r["analysis"].DeepClone(),questions=s["questions"].AsArray().Select((q,i)=>(string)q["kind"]=="single"
+api.MapGet("runs/{id}/results",(string id)=>{var(s,rs,r)=Responses(id);return new{runId=id,completed=(int)r["completed"],total=(int)r["total"],analysis=(string)r["analysis"],questions=s["questions"].AsArray().Select((q,i)=>(string)q["kind"]=="single"
  ?(object)new{prompt=(string)q["prompt"],kind="single",counts=q["options"].AsArray().ToDictionary(o=>(string)o,o=>rs.Count(p=>(string)p["answers"][i]==(string)o))}:new{prompt=(string)q["prompt"],kind=(string)q["kind"],answers=rs.Count})};});
 api.MapGet("runs/{id}/exports/{format}",(string id,string format)=>{var(s,rs,_)=Responses(id);if(format=="json")return Results.Json(rs);if(format!="csv")throw new Fail(404,"not_found");
  static string Csv(IEnumerable<object> row)=>string.Join(",",row.Select(v=>v.ToString() is var t&&t.IndexOfAny([',','"','\r','\n'])>=0?"\""+t.Replace("\"","\"\"")+"\"":t))+"\r\n";
