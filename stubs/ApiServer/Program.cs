@@ -14,14 +14,14 @@ app.MapPost("/connect/revoke",async(HttpRequest q)=>{var t=(await q.ReadFormAsyn
 var api=app.MapGroup("/api/v1");
 JsonObject Find(string kind,string id)=>db[kind].FirstOrDefault(x=>(string)x["id"]==id)??throw new Fail(404,"not_found");
 object Page(List<JsonObject> items,int? offset,int? limit)=>new{items=items.Skip(offset??0).Take(limit??25),total=items.Count,offset=offset??0,limit=limit??25};
-IResult Add(string kind,string prefix,JsonObject x){x["id"]=$"{prefix}_{db[kind].Count+1}";x["revision"]=1;db[kind].Add(x);return Results.Json(x,statusCode:201);}
+IResult Add(string kind,string prefix,JsonObject x){x["id"]=$"{prefix}_{db[kind].Count+1}";db[kind].Add(x);return Results.Json(x,statusCode:201);}
 api.MapGet("me",(HttpContext c)=>new{id="acct_1",name="Stand-in user",scope=c.Items["scope"]});
 api.MapGet("billing/profile",()=>new{status="unpaid",paymentMethod=(string)null,chargedRuns=db["runs"].Count,charged=db["runs"].Sum(r=>(decimal)Find("quotes",(string)r["quoteId"])["price"])});
 api.MapGet("countries",()=>catalog.Select(c=>new{code=c.Key,name=c.Value.name}));
 api.MapGet("segment-catalog",(string country)=>catalog.TryGetValue(country,out var c)?new{country,minAge=18,maxAge=90,areas,filters=new{region=c.regions}}:throw new Fail(404,"not_found"));
 api.MapPost("segments",(JsonObject b)=>{var country=F<string>(b,"country");F<string>(b,"name");int min=F<int>(b,"minAge"),max=F<int>(b,"maxAge");
  if(!catalog.TryGetValue(country,out var c))throw new Fail(400,"unknown country");if(min<18||max>90||min>max)throw new Fail(400,"ages must be 18 to 90, minAge <= maxAge");if(!areas.Contains(F<int>(b,"area")))throw new Fail(400,"unknown area");if(F<int>(b,"count")<1)throw new Fail(400,"count must be 1 or more");
- foreach(var(k,v)in b["filters"] as JsonObject??throw new Fail(400,"missing or invalid: filters"))if(k!="region"||(v is JsonArray a?a:[v?.DeepClone()]).Any(x=>!c.regions.Contains(x?.ToString())))throw new Fail(400,"filter not in the catalog: "+k);return Add("segments","seg",b);});
+ foreach(var(k,v)in b["filters"] as JsonObject??throw new Fail(400,"missing or invalid: filters"))if(k!="region"||(v is JsonArray a?a:[v?.DeepClone()]).Any(x=>!c.regions.Contains(x?.ToString())))throw new Fail(400,"filter not in the catalog: "+k);b["revision"]=1;return Add("segments","seg",b);});
 api.MapGet("segments",(int? offset,int? limit)=>Page(db["segments"],offset,limit));
 api.MapGet("segments/{id}",(string id)=>Find("segments",id));
 // The stand-in's synthetic people: age, area and region follow from the segment and the person's number.
@@ -29,18 +29,18 @@ JsonObject Person(JsonObject s,int n){int min=(int)s["minAge"],age=min+n*7%((int
 api.MapPost("segments/{id}/preview",(string id)=>{var s=Find("segments",id);return new{segmentId=id,people=Enumerable.Range(1,(int)s["count"]).Select(n=>Person(s,n))};});
 api.MapPost("surveys",(JsonObject b)=>{F<string>(b,"title");var s=Find("segments",F<string>(b,"segmentId"));if(F<int>(b,"segmentRevision")!=(int)s["revision"])throw new Fail(409,"segmentRevision is not the segment's revision");
  if(b["questions"] is not JsonArray qs||qs.Count==0)throw new Fail(400,"one question or more");foreach(var q in qs){F<string>(q,"prompt");var n=(q["options"] as JsonArray??throw new Fail(400,"missing or invalid: options")).Count;
- if(F<string>(q,"kind") switch{"single"=>n<2,"open"=>n>0,_=>true})throw new Fail(400,"kind single needs two options or more, kind open none");}return Add("surveys","srv",b);});
+ if(F<string>(q,"kind") switch{"single"=>n<2,"open"=>n>0,_=>true})throw new Fail(400,"kind single needs two options or more, kind open none");}b["revision"]=1;return Add("surveys","srv",b);});
 api.MapGet("surveys",(int? offset,int? limit)=>Page(db["surveys"],offset,limit));
 api.MapGet("surveys/{id}",(string id)=>Find("surveys",id));
 api.MapPost("runs/quotes",(JsonObject b)=>{var s=Find("surveys",F<string>(b,"surveyId"));if(F<int>(b,"revision")!=(int)s["revision"])throw new Fail(409,"revision is not the survey's revision");
  int n=b["participants"] is null?(int)Find("segments",(string)s["segmentId"])["count"]:F<int>(b,"participants");if(n<1)throw new Fail(400,"participants must be 1 or more");var qs=s["questions"].AsArray().Count;
- var quote=new JsonObject{["id"]=$"quo_{db["quotes"].Count+1}",["surveyId"]=(string)s["id"],["revision"]=(int)s["revision"],["participants"]=n,["questions"]=qs,["price"]=n*qs*0.05m};db["quotes"].Add(quote);return Results.Json(quote,statusCode:201);});
+ return Add("quotes","quo",new JsonObject{["surveyId"]=(string)s["id"],["revision"]=(int)s["revision"],["participants"]=n,["questions"]=qs,["price"]=n*qs*0.05m});});
 // Progress follows the clock: one participant answers every half second, and the analysis ends half a second after the last.
 JsonObject Run(JsonObject r){var ms=(DateTimeOffset.UtcNow-DateTimeOffset.Parse((string)r["created"])).TotalMilliseconds;int total=(int)r["total"];r["completed"]=Math.Min(total,(int)(ms/500));r["analysis"]=ms>=total*500+500?"completed":"running";return r;}
 api.MapPost("runs",(JsonObject b)=>{if(b["confirm"]?.GetValueKind()!=System.Text.Json.JsonValueKind.True)throw new Fail(400,"confirm must be true");var quote=Find("quotes",F<string>(b,"quoteId"));var key=F<string>(b,"idempotencyKey");
  if(keys.TryGetValue(key,out var id)){var old=Run(Find("runs",id));return (string)old["quoteId"]==(string)quote["id"]?Results.Json(old):throw new Fail(409,"idempotencyKey was used with another quote");}
- var r=new JsonObject{["id"]=$"run_{db["runs"].Count+1}",["quoteId"]=(string)quote["id"],["surveyId"]=(string)quote["surveyId"],["total"]=(int)quote["participants"],["completed"]=0,["failed"]=0,["analysis"]="running",["created"]=DateTimeOffset.UtcNow.ToString("O")};
- db["runs"].Add(r);keys[key]=(string)r["id"];return Results.Json(Run(r),statusCode:201);});
+ var r=new JsonObject{["quoteId"]=(string)quote["id"],["surveyId"]=(string)quote["surveyId"],["total"]=(int)quote["participants"],["completed"]=0,["failed"]=0,["analysis"]="running",["created"]=DateTimeOffset.UtcNow.ToString("O")};
+ var created=Add("runs","run",Run(r));keys[key]=(string)r["id"];return created;});
 api.MapGet("runs",(int? offset,int? limit)=>Page(db["runs"].Select(Run).ToList(),offset,limit));
 api.MapGet("runs/{id}",(string id)=>Run(Find("runs",id)));
 // The stand-in's answers: a single question's option is picked from the participant's number and age; an open answer is made from the profile.
