@@ -2,7 +2,7 @@
 using System.Security.Cryptography; using System.Text; using System.Text.Json.Nodes;
 var app=WebApplication.Create(args);var gate=new SemaphoreSlim(1);var db=new Dictionary<string,List<JsonObject>>{["segments"]=[],["surveys"]=[],["quotes"]=[],["runs"]=[]};
 var devices=new List<Device>();var access=new Dictionary<string,(string scope,DateTimeOffset expires)>();var refresh=new Dictionary<string,(string scope,string access)>();var keys=new Dictionary<string,string>();
-var catalog=new Dictionary<string,(string name,string[] regions)>{["AR"]=("Argentina",["Buenos Aires","Córdoba","Cuyo","Noroeste","Patagonia"]),["CL"]=("Chile",["Norte","Centro","Sur"]),["MX"]=("México",["Norte","Centro","Sur"])};int[] areas=[0,1,2];
+var catalog=new Dictionary<string,(string name,string[] regions)>{["AR"]=("Argentina",["Buenos Aires","Córdoba","Cuyo","Noroeste","Patagonia"]),["CL"]=("Chile",["Norte","Centro","Sur"]),["MX"]=("México",["Norte","Centro","Sur"])};int[] areas=[0,1,2];int minAge=18,maxAge=90;
 // One request at a time; a Fail becomes {"error":...} with its status, and /api/v1 needs a live access token.
 app.Use(async(c,next)=>{await gate.WaitAsync();try{if(c.Request.Path.StartsWithSegments("/api/v1")){var h=c.Request.Headers.Authorization.ToString();if(!h.StartsWith("Bearer ")||!access.TryGetValue(h[7..],out var t)||t.expires<DateTimeOffset.UtcNow)throw new Fail(401,"invalid_token");c.Items["scope"]=t.scope;}await next(c);}catch(Fail f){await Results.Json(new{error=f.Message},statusCode:f.Code).ExecuteAsync(c);}finally{gate.Release();}});
 object Issue(string scope){var a=RandomNumberGenerator.GetHexString(32,true);var r=RandomNumberGenerator.GetHexString(32,true);access[a]=(scope,DateTimeOffset.UtcNow.AddSeconds(3600));refresh[r]=(scope,a);return new{access_token=a,refresh_token=r,token_type="Bearer",expires_in=3600,scope};}
@@ -18,9 +18,9 @@ IResult Add(string kind,string prefix,JsonObject x){x["id"]=$"{prefix}_{db[kind]
 api.MapGet("me",(HttpContext c)=>new{id="acct_1",name="Stand-in user",scope=c.Items["scope"]});
 api.MapGet("billing/profile",()=>new{status="unpaid",paymentMethod=(string)null,chargedRuns=db["runs"].Count,charged=db["runs"].Sum(r=>(decimal)Find("quotes",(string)r["quoteId"])["price"])});
 api.MapGet("countries",()=>catalog.Select(c=>new{code=c.Key,name=c.Value.name}));
-api.MapGet("segment-catalog",(string country)=>catalog.TryGetValue(country,out var c)?new{country,minAge=18,maxAge=90,areas,filters=new{region=c.regions}}:throw new Fail(404,"not_found"));
+api.MapGet("segment-catalog",(string country)=>catalog.TryGetValue(country,out var c)?new{country,minAge,maxAge,areas,filters=new{region=c.regions}}:throw new Fail(404,"not_found"));
 api.MapPost("segments",(JsonObject b)=>{var country=F<string>(b,"country");F<string>(b,"name");int min=F<int>(b,"minAge"),max=F<int>(b,"maxAge");
- if(!catalog.TryGetValue(country,out var c))throw new Fail(400,"unknown country");if(min<18||max>90||min>max)throw new Fail(400,"ages must be 18 to 90, minAge <= maxAge");if(!areas.Contains(F<int>(b,"area")))throw new Fail(400,"unknown area");if(F<int>(b,"count")<1)throw new Fail(400,"count must be 1 or more");
+ if(!catalog.TryGetValue(country,out var c))throw new Fail(400,"unknown country");if(min<minAge||max>maxAge||min>max)throw new Fail(400,$"ages must be {minAge} to {maxAge}, minAge <= maxAge");if(!areas.Contains(F<int>(b,"area")))throw new Fail(400,"unknown area");if(F<int>(b,"count")<1)throw new Fail(400,"count must be 1 or more");
  foreach(var(k,v)in b["filters"] as JsonObject??throw new Fail(400,"missing or invalid: filters"))if(k!="region"||(v is JsonArray a?a:[v?.DeepClone()]).Any(x=>!c.regions.Contains(x?.ToString())))throw new Fail(400,"filter not in the catalog: "+k);b["revision"]=1;return Add("segments","seg",b);});
 api.MapGet("segments",(int? offset,int? limit)=>Page(db["segments"],offset,limit));
 api.MapGet("segments/{id}",(string id)=>Find("segments",id));
